@@ -334,7 +334,7 @@ internal static class EditorWindow
             g.Spacing(4f);
             g.Paragraph(Tx.T("editor.hillHelp"));
             var labels = new string[EditorModel.HillShapes.Length];
-            for (int i = 0; i < labels.Length; i++) labels[i] = EditorModel.HillShapes[i].Name;
+            for (int i = 0; i < labels.Length; i++) labels[i] = EditorModel.HillShapes[i].name;
             Pairs(g, labels, _hillBtn, i => { M.HillShape = i; _hoverKey = ""; _uiDirty = true; });
             g.Row(r =>
             {
