@@ -232,7 +232,7 @@ internal sealed class IslandData
             ulong z = U64();
             // Zigzag: even values are non-negative and odd ones negative, so 0, -1, 1, -2 map to
             // 0, 1, 2, 3.
-            long v = (z & 1) == 0 ? (long)(z >> 1) : -(long)((z + 1) >> 1);
+            long v = (z & 1) == 0 ? (long)(z >> 1) : -(long)(z >> 1) - 1;
             if (v < int.MinValue || v > int.MaxValue) throw new FormatException("number out of range in the island data");
             return (int)v;
         }

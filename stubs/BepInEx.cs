@@ -41,7 +41,7 @@ namespace BepInEx.Unity.IL2CPP
         {
             var info = GetType().GetCustomAttribute<BepInPlugin>() ?? throw new InvalidOperationException(GetType().Name + " has no BepInPlugin attribute");
             Log = new ManualLogSource(info.Name);
-            Config = new ConfigFile(info.GUID + ".cfg");
+            Config = new ConfigFile();
         }
 
         public abstract void Load();
@@ -64,11 +64,9 @@ namespace BepInEx.Logging
 namespace BepInEx.Configuration
 {
     /// <summary>The entries of one plug-in's config, by section and key. Binding a key again gives the same entry.</summary>
-    public class ConfigFile(string path)
+    public class ConfigFile
     {
         private readonly Dictionary<(string, string), object> _entries = new();
-        public string ConfigFilePath { get; } = path;
-
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(section, key, defaultValue, new ConfigDescription(description));
 
@@ -105,14 +103,12 @@ namespace BepInEx.Configuration
     {
         private T _value;
         public ConfigDescription Description { get; }
-        public T DefaultValue { get; }
         /// <summary>Raised after the value changed (setting the same value again raises nothing).</summary>
         public event EventHandler? SettingChanged;
 
         internal ConfigEntry(T defaultValue, ConfigDescription description)
         {
             Description = description;
-            DefaultValue = defaultValue;
             _value = Clamp(defaultValue);
         }
 

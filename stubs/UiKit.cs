@@ -54,8 +54,9 @@ namespace MelsaNex.UiKit
         {
             if (Blocks.SelectMany(b => b.Rows).FirstOrDefault(r => r.Toggle != null && r.Label == label) is { } row)
             {
-                row.Toggle!(!row.Value);
-                row.SetValue(!row.Value);
+                bool v = !row.Value;
+                row.Toggle!(v);
+                row.SetValue(v);
                 return true;
             }
             if (Open.SelectMany(w => w.Body.Visible()).OfType<UiToggle>().FirstOrDefault(t => t.Label == label) is not { } toggle) return false;
