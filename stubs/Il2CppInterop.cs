@@ -28,8 +28,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
     public class Il2CppStructArray<T>(T[] items) : IEnumerable<T> where T : unmanaged
     {
         private readonly T[] _items = (T[])items.Clone();
-        public int Length => _items.Length;
-        public T this[int i] => _items[i];
         public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)_items).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
     }

@@ -97,7 +97,7 @@ namespace MelsaNex.UiKit
 
 namespace MelsaNex.UiKit.Native
 {
-    public enum SettingsPage { General, Graphics, Audio, Modding }
+    public enum SettingsPage { General, Modding }
 
     public sealed class SettingsBlockSpec
     {
@@ -198,25 +198,23 @@ namespace MelsaNex.UiKit.Custom
     public abstract class UiElement
     {
         public RectTransform Root { get; } = new();
-        internal float? FixedWidth, Weight, FixedHeight;
-        internal bool FillW, FillH;
         internal virtual string? Line => null;
     }
 
+    /// <summary>Layout hints; with no drawing they change nothing here.</summary>
     public static class UiElementLayout
     {
-        public static T FillWidth<T>(this T e) where T : UiElement { e.FillW = true; return e; }
-        public static T FillHeight<T>(this T e) where T : UiElement { e.FillH = true; return e; }
-        public static T FixedW<T>(this T e, float width) where T : UiElement { e.FixedWidth = width; return e; }
-        public static T WeightW<T>(this T e, float weight) where T : UiElement { e.Weight = weight; return e; }
-        public static T Height<T>(this T e, float height) where T : UiElement { e.FixedHeight = height; return e; }
+        public static T FillWidth<T>(this T e) where T : UiElement => e;
+        public static T FillHeight<T>(this T e) where T : UiElement => e;
+        public static T FixedW<T>(this T e, float width) where T : UiElement => e;
+        public static T WeightW<T>(this T e, float weight) where T : UiElement => e;
+        public static T Height<T>(this T e, float height) where T : UiElement => e;
     }
 
     public class UiContainer : UiElement
     {
         private readonly bool _isRow;
         internal readonly List<UiElement> Children = new();
-        internal float Gap;
 
         internal UiContainer(bool isRow) => _isRow = isRow;
 
@@ -231,7 +229,7 @@ namespace MelsaNex.UiKit.Custom
         public UiButton Button(string text, Action click) => Add(new UiButton(text, click));
         public UiToggle Toggle(string label, bool value, Action<bool> changed) => Add(new UiToggle(label, value, changed));
         public UiImage Image(Texture2D? texture) => Add(new UiImage { Texture = texture });
-        public UiContainer Spacing(float gap) { Gap = gap; return this; }
+        public UiContainer Spacing(float gap) => this;
 
         /// <summary>The visible elements below this one, depth first.</summary>
         internal IEnumerable<UiElement> Visible()
@@ -266,19 +264,16 @@ namespace MelsaNex.UiKit.Custom
     public sealed class UiScroll : UiContainer
     {
         internal UiScroll() : base(false) { }
-        public float Offset { get; private set; }
-        public void ToTop() => Offset = 0f;
+        /// <summary>Nothing scrolls here: the whole content is always shown.</summary>
+        public void ToTop() { }
     }
 
     public sealed class UiText(string value) : UiElement
     {
         public string Value { get; set; } = value;
-        internal int FontSize = 16;
-        internal UnityEngine.Color Tint = new(1f, 1f, 1f);
-        internal TMPro.TextAlignmentOptions Alignment;
-        public UiText Size(int size) { FontSize = size; return this; }
-        public UiText Color(UnityEngine.Color color) { Tint = color; return this; }
-        public UiText Align(TMPro.TextAlignmentOptions align) { Alignment = align; return this; }
+        public UiText Size(int size) => this;
+        public UiText Color(UnityEngine.Color color) => this;
+        public UiText Align(TMPro.TextAlignmentOptions align) => this;
         internal override string? Line => Value;
     }
 
@@ -314,12 +309,11 @@ namespace MelsaNex.UiKit.Custom
     {
         public Texture2D? Texture { get; set; }
         public Vector2 Size { get; internal set; } = new(600f, 600f);
-        internal bool Aspect = true;
         internal Action<UiPointerEvent>? Pointer;
         internal Action<float>? Scrolled;
         internal Action<Vector2>? Resized;
 
-        public UiImage KeepAspect(bool keep) { Aspect = keep; return this; }
+        public UiImage KeepAspect(bool keep) => this;
         public UiImage OnPointer(Action<UiPointerEvent> handler) { Pointer += handler; return this; }
         public UiImage OnScroll(Action<float> handler) { Scrolled += handler; return this; }
         public UiImage OnResize(Action<Vector2> handler) { Resized += handler; return this; }
@@ -331,7 +325,6 @@ namespace MelsaNex.UiKit.Custom
         internal string TitleText = "";
         private Vector2 _size;
         private Action? _closed;
-        internal bool Drag, CanClose, CanFullscreen, HasFullscreenButton;
 
         public UiContainer TitleBar { get; } = new(true);
         public UiContainer Body { get; } = new(false);
@@ -354,10 +347,11 @@ namespace MelsaNex.UiKit.Custom
 
         /// <summary>Places the window's top-left corner, y down (the root's anchored position has y up).</summary>
         public UiWindow Position(float x, float y) { Root.anchoredPosition = new Vector2(x, -y); return this; }
-        public UiWindow Draggable(bool on) { Drag = on; return this; }
-        public UiWindow Closable(bool on) { CanClose = on; return this; }
-        public UiWindow Fullscreenable(bool on) { CanFullscreen = on; return this; }
-        public UiWindow FullscreenButton(bool on = true) { HasFullscreenButton = on; return this; }
+        // How the window can be moved and sized on screen; nothing is shown here.
+        public UiWindow Draggable(bool on) => this;
+        public UiWindow Closable(bool on) => this;
+        public UiWindow Fullscreenable(bool on) => this;
+        public UiWindow FullscreenButton(bool on = true) => this;
         public UiWindow OnClose(Action closed) { _closed += closed; return this; }
 
         public void Close()

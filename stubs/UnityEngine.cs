@@ -27,7 +27,6 @@ namespace UnityEngine
         public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
         public static Vector2 operator *(Vector2 a, float k) => new(a.x * k, a.y * k);
         public static Vector2 operator /(Vector2 a, float k) => new(a.x / k, a.y / k);
-        public override string ToString() => $"({x:0.##}, {y:0.##})";
     }
 
     public struct Vector2Int
@@ -45,8 +44,6 @@ namespace UnityEngine
         public static float Abs(float v) => MathF.Abs(v);
         public static int Max(int a, int b) => a > b ? a : b;
         public static int Min(int a, int b) => a < b ? a : b;
-        public static float Max(float a, float b) => a > b ? a : b;
-        public static float Min(float a, float b) => a < b ? a : b;
     }
 
     public class GameObject
