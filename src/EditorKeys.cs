@@ -41,15 +41,21 @@ internal static class Tx
 
     /// <summary>
     /// A settings block that re-reads its texts whenever the game's language changes: the old
-    /// block goes and a fresh one from <paramref name="spec"/> goes in. Null when the scope is.
+    /// block goes and a fresh one from <paramref name="spec"/> goes in. Null when the scope is;
+    /// disposing the result takes out the current block and stops following the language.
     /// </summary>
-    internal static UiKit.Native.SettingsBlockHandle Block(UiScope ui, Func<UiKit.Native.SettingsBlockSpec> spec)
+    internal static IDisposable Block(UiScope ui, Func<UiKit.Native.SettingsBlockSpec> spec)
     {
         if (ui == null) return null;
         var h = ui.Native.Settings.AddBlock(spec());
-        // Each language change disposes the current block and adds a fresh one from spec. h is
-        // captured, so the handle returned here is only the first block.
-        ModCore.ModCore.Texts.LanguageChanged += () => { h?.Dispose(); h = ui.Native.Settings.AddBlock(spec()); };
-        return h;
+        // Each language change disposes the current block and adds a fresh one from spec.
+        Action changed = () => { h?.Dispose(); h = ui.Native.Settings.AddBlock(spec()); };
+        ModCore.ModCore.Texts.LanguageChanged += changed;
+        return new Release(() => { ModCore.ModCore.Texts.LanguageChanged -= changed; h?.Dispose(); });
+    }
+
+    private sealed class Release(Action release) : IDisposable
+    {
+        public void Dispose() => release();
     }
 }

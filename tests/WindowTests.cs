@@ -1,5 +1,6 @@
 using DiceKingdoms.Game;
 using MelsaNex.IslandTools;
+using MelsaNex.UiKit.Native;
 using UnityEngine;
 using Xunit;
 using Kit = MelsaNex.UiKit.UiKit;
@@ -84,6 +85,11 @@ public class WindowTests : HostTest
         Flip("settings.bypass");
         Assert.False(Options.BypassPlacement.Value);
         Assert.Contains("[ ] " + Tx.T("settings.bypass"), Screen);
+        var block = Tx.Block(Kit.CreateScope("t"), () => new SettingsBlockSpec { Title = "Gone" });
+        Localization.Language = "xx";
+        block.Dispose();                      // takes out the block now in place, and no later one comes
+        Localization.Language = "en";
+        Assert.DoesNotContain("Gone", Screen);
     }
 
     [Theory]
