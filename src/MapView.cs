@@ -160,8 +160,7 @@ internal static class MapView
     private static int Row(int y, int side, bool yUp) => yUp ? side - 1 - y : y;
 
     /// <summary>The top-left pixel of a picture cell, in the image's pixels.</summary>
-    private static (int L, int T) Corner(int col, int row) =>
-        (Mathf.FloorToInt(_origin.x) + col * _cell, Mathf.FloorToInt(_origin.y) + row * _cell);
+    private static (int L, int T) Corner(int col, int row) => ((int)Origin.x + col * _cell, (int)Origin.y + row * _cell);
 
     /// <summary>Paints a rectangle given from the image's top-left, clipped to the texture.</summary>
     private static void Rect(Color32[] px, int left, int top, int w, int h, Func<Color32, Color32> paint)
