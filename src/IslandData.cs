@@ -120,7 +120,7 @@ internal sealed class IslandData
             var b = new IslandBuilding { Type = r.I32(), X = r.I32(), Y = r.I32(), Orient = r.I32(), Mirror = r.I32(), Health = r.I32() };
             // A zero flag means no disaster. Any other flag is followed by the id itself, matching
             // WriteBuildings, which writes 1.
-            b.Disaster = r.U64() == 0 ? (ulong?)null : r.U64();
+            b.Disaster = r.U64() == 0 ? null : r.U64();
             b.Turn = r.I32();
             list.Add(b);
         }
@@ -198,7 +198,7 @@ internal sealed class IslandData
         WriteRle(w, Nature);
         w.I32(Cliffs.Count);
         foreach (var c in Cliffs) { w.I32(c.Kind); w.I32(c.W); w.I32(c.H); w.I32(c.X); w.I32(c.Y); w.I32(c.Orient); w.I32(c.Mirror); }
-        return w.A.ToArray();
+        return w.Bytes.ToArray();
     }
 
     /// <summary>A cursor over the bytes.</summary>
@@ -222,9 +222,9 @@ internal sealed class IslandData
             if (h <= 240) return (ulong)h;
             if (h < 249) return (ulong)((h - 241) * 256 + Byte()) + 240;
             if (h == 249) return ((ulong)(Byte() * 256 + Byte())) + 2288;
-            int xb = h - 247;
+            int count = h - 247;
             ulong v = 0;
-            for (int i = 0; i < xb; i++) v |= (ulong)Byte() << (8 * i);
+            for (int i = 0; i < count; i++) v |= (ulong)Byte() << (8 * i);
             return v;
         }
         public int I32()
@@ -240,20 +240,20 @@ internal sealed class IslandData
 
     private sealed class Writer
     {
-        public readonly List<byte> A = new List<byte>();
+        public readonly List<byte> Bytes = new List<byte>();
         public void U64(ulong v)
         {
-            if (v <= 240) A.Add((byte)v);
-            else if (v <= 2287) { v -= 240; A.Add((byte)(v / 256 + 241)); A.Add((byte)(v % 256)); }
-            else if (v <= 67823) { v -= 2288; A.Add(249); A.Add((byte)(v / 256)); A.Add((byte)(v % 256)); }
+            if (v <= 240) Bytes.Add((byte)v);
+            else if (v <= 2287) { v -= 240; Bytes.Add((byte)(v / 256 + 241)); Bytes.Add((byte)(v % 256)); }
+            else if (v <= 67823) { v -= 2288; Bytes.Add(249); Bytes.Add((byte)(v / 256)); Bytes.Add((byte)(v % 256)); }
             else
             {
                 int bits = 64 - BitOperations.LeadingZeroCount(v);
                 // At least three bytes, so the header is never below 250 and cannot collide with
                 // the shorter forms.
-                int xb = Math.Max(3, (bits + 7) / 8);
-                A.Add((byte)(247 + xb));
-                for (int i = 0; i < xb; i++) { A.Add((byte)(v & 255)); v >>= 8; }
+                int count = Math.Max(3, (bits + 7) / 8);
+                Bytes.Add((byte)(247 + count));
+                for (int i = 0; i < count; i++) { Bytes.Add((byte)(v & 255)); v >>= 8; }
             }
         }
         /// <summary>
