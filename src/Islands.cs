@@ -130,23 +130,22 @@ internal static class Islands
         // Non-square or mismatched grids pass on unchanged and unpruned.
         if (!d.SideIsExact) return "";
         // hill pieces of a kind the game does not have are left out
-        int before = d.Cliffs.RemoveAll(c => !KnownHill(c));
-        if (before > 0) Plugin.L.LogWarning($"[island] {before} hill piece(s) of a kind the game does not have were left out");
-        string note = before > 0 ? Tx.T("fit.unknownHills", before) : "";
+        int hillsGone = d.Cliffs.RemoveAll(c => !KnownHill(c));
+        if (hillsGone > 0) Plugin.L.LogWarning($"[island] {hillsGone} hill piece(s) of a kind the game does not have were left out");
+        string note = hillsGone > 0 ? Tx.T("fit.unknownHills", hillsGone) : "";
         // buildings of a type the game does not have are left out too
         var have = Buildings.Table;
         // Ruins are pruned with the same table as standing buildings.
         int gone = d.Buildings.RemoveAll(b => have.Get(b.Type) == null) + d.Remains.RemoveAll(b => have.Get(b.Type) == null);
         if (gone > 0) { Plugin.L.LogWarning($"[island] {gone} building(s) of a type the game does not have (a mod's building?) were left out"); note += Tx.T("fit.unknownBuildings", gone); }
-        bool pruned = before > 0 || gone > 0;
+        bool pruned = hillsGone > 0 || gone > 0;
         if (d.Side == side)   // size already matches: leave the other settings as the file gave them
         {
             if (pruned) code = IslandCodec.ToCodeBytes(d);   // re-encode so the pruned file is what goes in
             return note;
         }
         // Pieces pushed off the grid are counted in dropped and reported.
-        byte[] scaled = IslandCodec.ToCodeBytes(d.Fitted(side, out int dropped));
-        code = scaled;
+        code = IslandCodec.ToCodeBytes(d.Fitted(side, out int dropped));
         return note + Tx.T("fit.placed", d.Side, side) + (dropped > 0 ? Tx.T("fit.dropped", dropped) : "") + ")";
     }
 
