@@ -172,7 +172,7 @@ internal sealed class EditorModel
     }
 
     /// <summary>One brush step out from a point: a disc of BrushSize cells.</summary>
-    private void SetPixel(int x, int y)
+    private void StampBrush(int x, int y)
     {
         // The disc has radius BrushSize - 1, and the extra r * 0.5 rounds its edge outward.
         // BrushSize 2 gives r = 1 and a limit of 1.5, which makes a plus of five cells with no
@@ -220,7 +220,7 @@ internal sealed class EditorModel
         int err = dx + dy;
         while (true)
         {
-            SetPixel(x0, y0);
+            StampBrush(x0, y0);
             if (x0 == x1 && y0 == y1) break;
             int e2 = 2 * err;
             if (e2 >= dy) { err += dy; x0 += sx; }
@@ -306,7 +306,7 @@ internal sealed class EditorModel
             {
                 if (dx * dx + dy * dy > r * r) continue;
                 if (_rng.NextDouble() >= p) continue;
-                SetPixel(cx + dx, cy + dy);
+                StampBrush(cx + dx, cy + dy);
             }
     }
 
@@ -387,7 +387,7 @@ internal sealed class EditorModel
         switch (Tool)
         {
             case EditTool.Point:
-                SetPixel(x, y);
+                StampBrush(x, y);
                 break;
             case EditTool.Fill:
                 FloodFill(x, y);
@@ -410,7 +410,7 @@ internal sealed class EditorModel
     {
         if (!HasData || !InBounds(x, y) || Layer == EditLayer.Buildings || Layer == EditLayer.Hills) return;
         // Point and spray add to the layer on every move and never restore it.
-        if (Tool == EditTool.Point && _strokeOpen) { SetPixel(x, y); return; }
+        if (Tool == EditTool.Point && _strokeOpen) { StampBrush(x, y); return; }
         if (Tool == EditTool.Spray && _strokeOpen) { Spray(x, y); return; }
         if (_dragStart == null) return;
         // Restoring the copy first makes the shape follow the pointer, instead of leaving a trail
@@ -569,8 +569,8 @@ internal sealed class EditorModel
     {
         if (!HasData) return 0;
         int side = Side;
-        bool[] invisible = UncoveredHillTiles(out int count0);
-        if (count0 == 0) return 0;
+        bool[] invisible = UncoveredHillTiles(out int uncovered);
+        if (uncovered == 0) return 0;
 
         // For each piece and orientation, the offset that puts the low corner
         // of its bounding square on the cell being filled.
