@@ -492,16 +492,16 @@ internal static class EditorWindow
 
     internal static readonly Color32[] GroundColors =
     [
-        C(0x1F6F8B), C(0x5B6B73), C(0x4A8F3C), C(0xE8D5A8), C(0x8A7A63), C(0x9A9A9A), C(0xB98A4D)
+        Rgb(0x1F6F8B), Rgb(0x5B6B73), Rgb(0x4A8F3C), Rgb(0xE8D5A8), Rgb(0x8A7A63), Rgb(0x9A9A9A), Rgb(0xB98A4D)
     ];
     internal static readonly Color32[] NatureColors =
     [
-        C(0x1C5E2A), C(0x6B6B6B), C(0x5A3D1F), C(0xC1572B), C(0xD43F7A), C(0x2EA3C7)
+        Rgb(0x1C5E2A), Rgb(0x6B6B6B), Rgb(0x5A3D1F), Rgb(0xC1572B), Rgb(0xD43F7A), Rgb(0x2EA3C7)
     ];
     /// <summary>
     /// Unpacks 0xRRGGBB into an opaque Color32.
     /// </summary>
-    private static Color32 C(int rgb) => new((byte)(rgb >> 16 & 0xFF), (byte)(rgb >> 8 & 0xFF), (byte)(rgb & 0xFF), 255);
+    private static Color32 Rgb(int rgb) => new((byte)(rgb >> 16 & 0xFF), (byte)(rgb >> 8 & 0xFF), (byte)(rgb & 0xFF), 255);
 
     /// <summary>A stable colour for any building type, including ones we don't know the name of.</summary>
     internal static Color32 BuildingColor(int type)
@@ -546,8 +546,8 @@ internal static class EditorWindow
             int hx = h.X, hy = h.Y;
             if (M.Layer == EditLayer.Buildings)
             {
-                var (at, o, m, _) = M.CurrentBuilding(hx, hy);
-                marks = M.Footprint(at, hx, hy, o, m);
+                var (type, orient, mirror, _) = M.CurrentBuilding(hx, hy);
+                marks = M.Footprint(type, hx, hy, orient, mirror);
                 outline = new Color32(255, 255, 0, 255);
                 fill = 0.5f;
             }
@@ -614,9 +614,8 @@ internal static class EditorWindow
             case UiPointerKind.Up:
                 if (_dragButton >= 0 && e.Button == _dragButton)
                 {
-                    // A press that did not move is a click on that tile: the old database's
-                    // right-click erase. A press that did becomes a pan and does not erase
-                    // whatever it passed over.
+                    // A press that did not move is a click on that tile: a right-click erase. A
+                    // press that did becomes a pan and does not erase whatever it passed over.
                     bool click = _dragButton == 1 && _dragMoved < 4f;
                     _dragButton = -1;
                     if (!click) return;
@@ -688,7 +687,7 @@ internal static class EditorWindow
                 string kind = Tx.T("tile.hillPiece");
                 // The last matching shape wins. A piece matching no known shape keeps the generic
                 // label.
-                foreach (var (w, he, k, nm) in EditorModel.HillShapes) if (w == c.W && he == c.H && k == c.Kind) kind = nm;
+                foreach (var (w, h, k, name) in EditorModel.HillShapes) if (w == c.W && h == c.H && k == c.Kind) kind = name;
                 s.Append(Tx.T("tile.hill", kind, c.X, c.Y, c.Orient, c.Mirror != 0 ? Tx.T("tile.mirrored") : ""));
             }
         }
