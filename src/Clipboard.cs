@@ -19,6 +19,6 @@ internal static class Clipboard
     internal static bool SetText(string text)
     {
         try { GUIUtility.systemCopyBuffer = text; return true; }
-        catch (Exception e) { Plugin.L.LogError("[clipboard] " + e.Message); return false; }
+        catch (Exception e) { Plugin.Logger.LogError("[clipboard] " + e.Message); return false; }
     }
 }

@@ -209,7 +209,7 @@ internal static class EditorWindow
         // Flush runs even after an exception, so whatever the action changed before failing is
         // still shown.
         try { action(); }
-        catch (Exception ex) { Plugin.L.LogError("[editor] " + ex); }
+        catch (Exception ex) { Plugin.Logger.LogError("[editor] " + ex); }
         Flush();
     }
 
@@ -389,7 +389,7 @@ internal static class EditorWindow
             UpdatePreview();
             if (_viewDirty) Upload();
         }
-        catch (Exception ex) { Plugin.L.LogError("[editor] redraw: " + ex); }
+        catch (Exception ex) { Plugin.Logger.LogError("[editor] redraw: " + ex); }
     }
 
     private static void SetStatus(string s) { if (_status != null) _status.Value = s; }
@@ -771,7 +771,7 @@ internal static class EditorWindow
                     string k = $"{(c.Kind == 0 ? "main" : "extension")} {c.W}x{c.H}";
                     kinds[k] = kinds.TryGetValue(k, out int v) ? v + 1 : 1;
                 }
-                Plugin.L.LogInfo("[editor] hill pieces: " + string.Join(", ", kinds.Select(p => $"{p.Key} x{p.Value}")));
+                Plugin.Logger.LogInfo("[editor] hill pieces: " + string.Join(", ", kinds.Select(p => $"{p.Key} x{p.Value}")));
             }
             _checkLines.Clear();
             // Bytes left over after decoding are only reported in the status; they are not kept in

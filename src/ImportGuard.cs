@@ -38,7 +38,7 @@ internal static class ImportGuard
     {
         _active = false;
         if (_patch != null) _patch.On = false;
-        Plugin.L.LogInfo($"[import] {_checks} placement check(s), {_refused} refused, {_allowed} allowed anyway; {Environment.TickCount64 - _started} ms");
+        Plugin.Logger.LogInfo($"[import] {_checks} placement check(s), {_refused} refused, {_allowed} allowed anyway; {Environment.TickCount64 - _started} ms");
     }
 
     /// <summary>The " (N placements the game refused were allowed anyway)" note for the result, when it matters.</summary>
@@ -62,6 +62,6 @@ internal static class ImportGuard
             _allowed++;
             what += " -> allowed";
         }
-        Plugin.L.LogWarning("[import] placement refused: " + what);
+        Plugin.Logger.LogWarning("[import] placement refused: " + what);
     }
 }

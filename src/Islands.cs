@@ -77,7 +77,7 @@ internal static class Islands
         var g = GridOf(p);
         if (g == null) return null;
         try { var buf = g.ExportIsland(); return buf?.ToArray(); }
-        catch (Exception e) { Plugin.L.LogError("[island] export: " + e.Message); return null; }
+        catch (Exception e) { Plugin.Logger.LogError("[island] export: " + e.Message); return null; }
     }
 
     /// <summary>Applies an island code to one player's island via ImportIsland, after fitting it to the match's island size and removing the old hills; on failure the previous island is put back. The message says what happened.</summary>
@@ -107,7 +107,7 @@ internal static class Islands
             // A failed import can already have overwritten part of the island, so the previous island goes back first; the result then says whether the game's placement check stopped it.
             string detail = (e.Message ?? "").Split('\n')[0].Trim();
             // Only the first line of the message goes to the log and the user text.
-            Plugin.L.LogError("[island] import: " + e.GetType().Name + ": " + detail);
+            Plugin.Logger.LogError("[island] import: " + e.GetType().Name + ": " + detail);
             bool back = Restore(g, backup);
             string half = " " + (back ? Tx.T("apply.restored") : Tx.T("apply.half"));
             // A refused placement is recognised only by the test's name appearing in the exception
@@ -131,13 +131,13 @@ internal static class Islands
         if (!d.SideIsExact) return "";
         // hill pieces of a kind the game does not have are left out
         int hillsGone = d.Cliffs.RemoveAll(c => !KnownHill(c));
-        if (hillsGone > 0) Plugin.L.LogWarning($"[island] {hillsGone} hill piece(s) of a kind the game does not have were left out");
+        if (hillsGone > 0) Plugin.Logger.LogWarning($"[island] {hillsGone} hill piece(s) of a kind the game does not have were left out");
         string note = hillsGone > 0 ? Tx.T("fit.unknownHills", hillsGone) : "";
         // buildings of a type the game does not have are left out too
         var have = Buildings.Table;
         // Ruins are pruned with the same table as standing buildings.
         int gone = d.Buildings.RemoveAll(b => have.Get(b.Type) == null) + d.Remains.RemoveAll(b => have.Get(b.Type) == null);
-        if (gone > 0) { Plugin.L.LogWarning($"[island] {gone} building(s) of a type the game does not have (a mod's building?) were left out"); note += Tx.T("fit.unknownBuildings", gone); }
+        if (gone > 0) { Plugin.Logger.LogWarning($"[island] {gone} building(s) of a type the game does not have (a mod's building?) were left out"); note += Tx.T("fit.unknownBuildings", gone); }
         bool pruned = hillsGone > 0 || gone > 0;
         if (d.Side == side)   // size already matches: leave the other settings as the file gave them
         {
@@ -163,12 +163,12 @@ internal static class Islands
         int n;
         // If the count can't be read, nothing is removed and the import goes on.
         try { n = grid.innerCliffs?.Count ?? 0; }
-        catch (Exception e) { Plugin.L.LogWarning("[island] reading the old hills: " + e.Message); return; }
+        catch (Exception e) { Plugin.Logger.LogWarning("[island] reading the old hills: " + e.Message); return; }
         for (int i = n - 1; i >= 0; i--) // from the end, so each removal leaves the lower indices in place
         {
             // A failed removal is logged, and the remaining hills are still tried.
             try { grid.RemoveInnerCliff(i); }
-            catch (Exception e) { Plugin.L.LogWarning($"[island] removing old hill {i}: " + e.Message); }
+            catch (Exception e) { Plugin.Logger.LogWarning($"[island] removing old hill {i}: " + e.Message); }
         }
     }
 
@@ -182,12 +182,12 @@ internal static class Islands
             // Hills are cleared first, as in Import, because the code lays its own.
             RemoveHills(grid);
             grid.ImportIsland(new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<byte>(backup));
-            Plugin.L.LogInfo("[island] failed import: the island was put back from its backup");
+            Plugin.Logger.LogInfo("[island] failed import: the island was put back from its backup");
             return true;
         }
         catch (Exception e)
         {
-            Plugin.L.LogError("[island] putting the island back failed: " + e.Message);
+            Plugin.Logger.LogError("[island] putting the island back failed: " + e.Message);
             return false;
         }
     }

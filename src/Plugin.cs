@@ -17,15 +17,15 @@ public sealed class Plugin : BasePlugin
     public const string Name = "DiceKingdoms Island Tools";
     public const string Version = "1.0.2";
 
-    internal static ManualLogSource L;
+    internal static ManualLogSource Logger;
     internal static bool On;
 
     public override void Load()
     {
         // Texts load first, so everything installed below can already use Tx.
         Tx.Load();
-        // L is set before the installs that log through it.
-        L = Log;
+        // Logger is set before the installs that log through it.
+        Logger = Log;
         Options.Bind(Config);
         var patcher = new Patcher(Guid, Log);
         ImportGuard.Install(patcher);
