@@ -3,7 +3,7 @@ using MelsaNex.UiKit.Custom;
 
 namespace MelsaNex.IslandTools;
 
-/// <summary>Step-by-step tutorial for new prop makers, in our own UIKit window. Navigated with the
+/// <summary>Step-by-step tutorial of the island editor, in our own UIKit window. Navigated with the
 /// Previous/Next buttons; text comes from the active translation so it shows in your language.</summary>
 internal static class HelpWindow
 {
